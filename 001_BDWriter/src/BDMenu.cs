@@ -7,6 +7,7 @@ using System.Threading;
 using System.Drawing;
 using FMMediaSourceLib;
 using FMMediaFormatsLib;
+using BDStructure;
 
 namespace BDWriter
 {
@@ -683,7 +684,8 @@ namespace BDWriter
                         break;
                 }
 
-                m_error = addBDStructureElements(MenuType);
+                if (m_error == BDState.FM_OK)
+                    m_error = addBDStructureElements(MenuType);
 
                 // Progress -1 together with m_i_threadIsRunning 0 marks the end of the run for
                 // pollers.
