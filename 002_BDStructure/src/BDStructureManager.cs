@@ -308,6 +308,14 @@ namespace BDStructure
 			return info;
 		}
 
+		/// <summary>
+		/// End of the last video frame, in 45 kHz ticks.
+		/// </summary>
+		private long PresentationEnd
+		{
+			get { return (m_i_endPts + 90000 / Math.Max(1, m_i_framerate)) / 2; }
+		}
+
 		private byte[] ClipInfo(uint packets)
 		{
 			List<byte> clip = new List<byte>();
@@ -328,7 +336,7 @@ namespace BDStructure
 			Put(sequence, m_i_pcrPid, 2);
 			Put(sequence, 0, 4);
 			Put(sequence, m_i_startPts / 2, 4);
-			Put(sequence, (m_i_endPts + 90000 / Math.Max(1, m_i_framerate)) / 2, 4);
+			Put(sequence, PresentationEnd, 4);
 
 			List<byte> program = new List<byte>();
 			Put(program, 1, 2);     // one program
@@ -406,7 +414,7 @@ namespace BDStructure
 			Put(item, 1, 2);        // connection condition 1
 			Put(item, 0, 1);
 			Put(item, inTime, 4);
-			Put(item, (m_i_endPts + 90000 / Math.Max(1, m_i_framerate)) / 2, 4);
+			Put(item, PresentationEnd, 4);
 			item.AddRange(new byte[12]);
 			PutBlock(item, stn, 2);
 			List<byte> playList = new List<byte>();
