@@ -23,8 +23,9 @@ namespace BDWriterExample
             BDMenuType menuType = (BDMenuType)Enum.Parse(typeof(BDMenuType), "BD_MENU_" + args[0], true);
             BDMenu menu = new BDMenu();
             menu.DiskTitle = args[1];
-            menu.OutputDirectory = args[2];
-            menu.TempDirectory = args[3];
+            // Full paths: Mono's MONO_IOMAP maps a relative path with '\' to one folder name.
+            menu.OutputDirectory = Path.GetFullPath(args[2]);
+            menu.TempDirectory = Path.GetFullPath(args[3]);
 
             // Each title: H.264 video as the menu's, and AC-3 audio.
             FormatCodecAudio audio = new FormatCodecAudio();
