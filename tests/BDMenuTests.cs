@@ -73,6 +73,15 @@ namespace BDWriter.Tests
             menu.Cancel();
             Assert.InRange(Media.Wait(menu, p => p < 0).Max(), 0, 49);
             Assert.False(File.Exists(Path.Combine(menu.OutputDirectory, "BDMV", "STREAM", "00000.m2ts")));
+
+            // Cancelled at the second title: the disc files are not written.
+            menu = Media.Menu("cancel2", Media.Clip("long1", 10), Media.Clip("long2", 10));
+            Assert.Equal(BDState.FM_OK, menu.Save(BDMenuType.BD_MENU_NONE));
+            Media.Wait(menu, p => p > 50);
+            menu.Cancel();
+            Media.Wait(menu, p => p < 0);
+            Assert.True(File.Exists(Path.Combine(menu.OutputDirectory, "BDMV", "STREAM", "00000.m2ts")));
+            Assert.False(File.Exists(Path.Combine(menu.OutputDirectory, "BDMV", "index.bdmv")));
         }
 
         [Fact]
@@ -83,6 +92,13 @@ namespace BDWriter.Tests
             Assert.Equal(BDState.FM_OK, menu.Save(BDMenuType.BD_MENU_NONE));
             Media.Wait(menu, p => p < 0);
             Assert.Equal(BDState.CAN_NOT_OPEN_FILE, menu.getError());
+
+            // A frame rate of 0 throws in the worker: the run still ends, with an error.
+            menu = Media.Menu("fault", Media.Clip("short1", 3));
+            menu.MenuFormatCodecVideo.TimeBaseNum = 0;
+            Assert.Equal(BDState.FM_OK, menu.Save(BDMenuType.BD_MENU_NONE));
+            Media.Wait(menu, p => p < 0);
+            Assert.Equal(BDState.FM_ERROR, menu.getError());
         }
 
         [Fact]

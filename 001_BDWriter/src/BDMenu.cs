@@ -296,8 +296,14 @@ namespace BDWriter
                 File.Delete(outputPath);
 
             BinaryWriter bWrite = new BinaryWriter(new FileStream(outputPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite));
-            bWrite.Write(buffer, 0, buffer.Length);
-            bWrite.Close();
+            try
+            {
+                bWrite.Write(buffer, 0, buffer.Length);
+            }
+            finally
+            {
+                bWrite.Close();
+            }
         }
 
         private void writeInfoFile(string data)
@@ -545,6 +551,7 @@ namespace BDWriter
                 }
                 catch
                 {
+                    m_i_progress = -1;
                     m_error = BDState.FM_ERROR;
                     return;
                 }
@@ -684,7 +691,8 @@ namespace BDWriter
                         break;
                 }
 
-                if (m_error == BDState.FM_OK)
+                // A failed or cancelled run writes no disc files.
+                if (m_error == BDState.FM_OK && m_i_threadIsRunning != 0)
                     m_error = addBDStructureElements(MenuType);
 
                 // Progress -1 together with m_i_threadIsRunning 0 marks the end of the run for
@@ -696,6 +704,8 @@ namespace BDWriter
             catch
             {
                 Console.WriteLine("Error!!!!");
+                m_error = BDState.FM_ERROR;
+                m_i_progress = -1;
             }
         }
 
