@@ -325,9 +325,9 @@ namespace BDWriter
             streamWriter = System.IO.File.CreateText(m_s_outputPath + INFO_PATH);
 
             // Write a line of text to the file
-            foreach (string tone in data)
+            foreach (string line in data)
             {
-                streamWriter.WriteLine(tone);
+                streamWriter.WriteLine(line);
             }
 
             // Close the stream
@@ -393,7 +393,7 @@ namespace BDWriter
                 return;
             }
 
-            for (int titleregular = 0; titleregular < nTotalMenus; titleregular++)
+            for (int nMenuIndex = 0; nMenuIndex < nTotalMenus; nMenuIndex++)
             {
                 // Thread stoped by main thread
                 if (m_i_threadIsRunning == 0) return;
@@ -405,7 +405,7 @@ namespace BDWriter
 
                 for (int i = 0; i < 6; i++)
                 {
-                    int nTitleIndex = i + titleregular * 6;
+                    int nTitleIndex = i + nMenuIndex * 6;
                     if (nTitleIndex >= m_a_titles.Count)
                         break;
                     int nPicLocationX = MenuCoordinates.xLocation[i];
@@ -473,7 +473,7 @@ namespace BDWriter
 
                         // Example: with a 15 s page, 3 pages (45 s) and 255 s of titles, page 1 at
                         // 50 % gives (100 + 50) * 15,000,000 / 300,000,000 = 7 %.
-                        progr = (((100 * titleregular) + progr) * m_i_menuDuration) / (m_i_menuTime + m_i_videoTime); // Compute progress
+                        progr = (((100 * nMenuIndex) + progr) * m_i_menuDuration) / (m_i_menuTime + m_i_videoTime); // Compute progress
                         m_i_progress = Math.Max(0, Math.Min(100, (int)progr));
                         Thread.Sleep(100);
                     }
@@ -487,7 +487,7 @@ namespace BDWriter
                 // Restore acceleration
                 for (int i = 0; i < 6; i++)
                 {
-                    int nTitleIndex = i + titleregular * 6;
+                    int nTitleIndex = i + nMenuIndex * 6;
                     if (nTitleIndex >= m_a_titles.Count)
                         break;
                     // This must cover the same indices as the setup loop, because acceleration[]
@@ -575,9 +575,9 @@ namespace BDWriter
                 m_i_videoTime = 0;
                 // The summed title durations, plus the menu time, form the denominator for all
                 // progress values.
-                for (int titleregular = 0; titleregular < m_a_titles.Count; titleregular++)
+                for (int nTitleIndex = 0; nTitleIndex < m_a_titles.Count; nTitleIndex++)
                 {
-                    BDTitle title = m_a_titles[titleregular];
+                    BDTitle title = m_a_titles[nTitleIndex];
                     m_i_videoTime += title.m_i_duration;
                 }
 
@@ -603,15 +603,15 @@ namespace BDWriter
                     return;
                 }
 
-                long passedMS = 0;
+                long passedTime = 0;
                 IFormatCodecVideo videoFormat = null;
                 // Process all titles
-                for (int titleregular = 0; titleregular < m_a_titles.Count; titleregular++)
+                for (int nTitleIndex = 0; nTitleIndex < m_a_titles.Count; nTitleIndex++)
                 {
-                    BDTitle title = m_a_titles[titleregular];
+                    BDTitle title = m_a_titles[nTitleIndex];
 
                     pConverter.SetFileFormat(m_p_formatFile);
-                    pConverter.SetSource(m_a_titles[titleregular].m_p_source);
+                    pConverter.SetSource(m_a_titles[nTitleIndex].m_p_source);
                     pConverter.SetTempDirectory(m_s_tempPath);
 
                     int[] nTrackId = { 0, 0, 0 };
@@ -623,7 +623,7 @@ namespace BDWriter
                             // by the two masks.
                             int type = i & Constants.TYPE_MASK;
                             int number = i & Constants.NUMBER_MASK;
-                            int enabled = m_a_titles[titleregular].m_p_source.GetTrackEnabled(type, number);
+                            int enabled = m_a_titles[nTitleIndex].m_p_source.GetTrackEnabled(type, number);
                             if (enabled != 0)
                             {
                                 int counter;
@@ -676,16 +676,16 @@ namespace BDWriter
 
                         // Example: 30 s of menu, 270 s of titles, 100 s already done, and a 120 s
                         // title at 50 % give (100 * 130 s + 50 * 120 s) / 300 s = 63 %.
-                        progr = ((100 * (passedMS + m_i_menuTime)) + progr * title.m_i_duration) / (m_i_menuTime + m_i_videoTime); // Compute progress
+                        progr = ((100 * (passedTime + m_i_menuTime)) + progr * title.m_i_duration) / (m_i_menuTime + m_i_videoTime); // Compute progress
                         m_i_progress = Math.Max(0, Math.Min(100, (int)progr));
                         Thread.Sleep(100);     // Time for stopping work
                     }
 
-                    passedMS += title.m_i_duration;
+                    passedTime += title.m_i_duration;
                     pConverter.Close();
                     // Preprocess MTS for structure
                     if (videoFormat != null)
-                        m_error = PostProcessMTS((string)m_s_tempFilename, videoFormat, m_a_titles[titleregular].m_i_duration);
+                        m_error = PostProcessMTS((string)m_s_tempFilename, videoFormat, m_a_titles[nTitleIndex].m_i_duration);
 
                     if (m_i_threadIsRunning == 0 || m_error != 0)
                         break;
