@@ -502,7 +502,7 @@ namespace BDWriter
                 m_error = PostProcessMTS(m_s_tempFilename, m_p_menuCodecV, m_i_menuDuration);
                 // PostProcessMTS deletes the shared temp file, so the next page can write to the
                 // same name.
-                if (m_i_threadIsRunning == 0 || m_error != 0)
+                if (m_i_threadIsRunning == 0 || m_error != BDState.FM_OK)
                 {
                     m_i_progress = -1;
                     return;
@@ -587,7 +587,7 @@ namespace BDWriter
                         CreateMenuText();
                         break;
                     case BDMenuType.BD_MENU_MOTION:
-                        CreateMenuMotion((FMMediaSourceLib.MediaSource) jpgSource);
+                        CreateMenuMotion(jpgSource);
                         break;
                     case BDMenuType.BD_MENU_NONE:
                         break;
@@ -685,9 +685,9 @@ namespace BDWriter
                     pConverter.Close();
                     // Preprocess MTS for structure
                     if (videoFormat != null)
-                        m_error = PostProcessMTS((string)m_s_tempFilename, videoFormat, m_a_titles[nTitleIndex].m_i_duration);
+                        m_error = PostProcessMTS(m_s_tempFilename, videoFormat, m_a_titles[nTitleIndex].m_i_duration);
 
-                    if (m_i_threadIsRunning == 0 || m_error != 0)
+                    if (m_i_threadIsRunning == 0 || m_error != BDState.FM_OK)
                         break;
                 }
 
@@ -856,13 +856,13 @@ namespace BDWriter
                 List<Bitmap> titlesBitmaps = null;
                 List<Bitmap> durationBitmaps = null;
 
-                string info = string.Format(@"{0}\{1}\{2}\{3}",
+                string path = string.Format(@"{0}\{1}\{2}\{3}",
                     OutputDirectory,
                     "BDMV",
                     "JAR",
                     "images");
 
-                if (BitmapManager.createBitmap(info,
+                if (BitmapManager.createBitmap(path,
                                             titles,
                                             ref titlesBitmaps,
                                             Constants.ImageType.TITLE_MENU,
@@ -871,7 +871,7 @@ namespace BDWriter
                     return false;
                 }
 
-                if (BitmapManager.createBitmap(info,
+                if (BitmapManager.createBitmap(path,
                                             durations,
                                             ref durationBitmaps,
                                             Constants.ImageType.DURATION,
@@ -885,14 +885,8 @@ namespace BDWriter
                     return false;
                 }
 
-                string path = string.Format(@"{0}\{1}\{2}\{3}",
-                    OutputDirectory,
-                    "BDMV",
-                    "JAR",
-                    "images");
-
                 // Passes true when there are more than nine titles.
-                if (BitmapManager.createFullBitmap(path, titlesBitmaps, durationBitmaps, m_a_titles.Count > 9 ? true : false) == false)
+                if (BitmapManager.createFullBitmap(path, titlesBitmaps, durationBitmaps, m_a_titles.Count > 9) == false)
                 {
                     return false;
                 }
